@@ -1,0 +1,15 @@
+using SkiaSharp;
+
+namespace BuildingSketcher2.Core;
+
+/// <summary>
+/// Analytical arc metadata: the arc's center, radius and angles
+/// plus its two endpoint vertex indices.
+/// </summary>
+public record FormArc(
+    SKPoint Center,
+    float Radius,
+    float StartAngle,     // degrees
+    float SweepAngle,     // degrees — signed
+    int FromIdx,          // index of the starting vertex
+    int ToIdx);           // index of the ending   vertex
