@@ -1,7 +1,7 @@
 /*
  * Builds, in code, the content shown for one image tab: a header, a zoom toolbar and an image
  * viewport stacked in a dock panel. Data bindings without an explicit source resolve against the
- * data context inherited from the tab, and their paths are taken from TabImage member names. The
+ * data context inherited from the tab, and their paths are taken from ImagePane member names. The
  * viewport exposes its own zoom commands and lock state, so the toolbar buttons bind to the
  * viewport object itself rather than to the data context. The viewport is created first so the
  * toolbar can reference it, but it is added to the panel last so it fills the space left between
@@ -9,16 +9,13 @@
  */
 using Avalonia.Controls;
 using Avalonia.Input;
-using Avalonia.Logging;
 using Avalonia.Markup.Xaml;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using BuildingSketcher2.Controls;
 using BuildingSketcher2.Core;
-using BuildingSketcher2.Models;
 using BuildingSketcher2.Resources;
 using BuildingSketcher2.ViewModels;
-using BuildingSketcher2.ViewModels.Forms;
 using SkiaSharp;
 using System.IO;
 
@@ -44,13 +41,13 @@ public partial class MainWindow : Avalonia.Controls.Window
         var viewport = new ImageViewport()
         {
             Name = "vp",
-            [!ImageViewport.SourceProperty] = new Avalonia.Data.Binding(nameof(TabImage.Source)),
-            [!ImageViewport.OverlayPointsSourceProperty] = new Avalonia.Data.Binding(nameof(TabImage.OverlayPoints)),
-            [!ImageViewport.OverlayLinesSourceProperty] = new Avalonia.Data.Binding(nameof(TabImage.OverlayLines)),
-            [!ImageViewport.OverlayArcsSourceProperty] = new Avalonia.Data.Binding(nameof(TabImage.OverlayArcs)),
-            [!ImageViewport.ClickedCommandProperty] = new Avalonia.Data.Binding(nameof(TabImage.ClickedCommand)),
-            [!ImageViewport.PointerMovedCommandProperty] = new Avalonia.Data.Binding(nameof(TabImage.PointerMovedCommand)),
-            [!ImageViewport.PointerReleasedCommandProperty] = new Avalonia.Data.Binding(nameof(TabImage.PointerReleasedCommand)),
+            [!ImageViewport.SourceProperty] = new Avalonia.Data.Binding(nameof(ImagePane.Bitmap)),
+            [!ImageViewport.OverlayPointsSourceProperty] = new Avalonia.Data.Binding(nameof(ImagePane.OverlayPoints)),
+            [!ImageViewport.OverlayLinesSourceProperty] = new Avalonia.Data.Binding(nameof(ImagePane.OverlayLines)),
+            [!ImageViewport.OverlayArcsSourceProperty] = new Avalonia.Data.Binding(nameof(ImagePane.OverlayArcs)),
+            [!ImageViewport.ClickedCommandProperty] = new Avalonia.Data.Binding(nameof(ImagePane.ClickCommand)),
+            [!ImageViewport.PointerMovedCommandProperty] = new Avalonia.Data.Binding(nameof(ImagePane.PointerMovedCommand)),
+            [!ImageViewport.PointerReleasedCommandProperty] = new Avalonia.Data.Binding(nameof(ImagePane.PointerReleasedCommand)),
         };
         // A control built in code gets no name scope of its own, so "vp" is registered here by
         // hand. Without it, looking up "vp" by name from this panel would find nothing.
@@ -60,18 +57,18 @@ public partial class MainWindow : Avalonia.Controls.Window
         // subtree resolve against.
         Avalonia.Controls.NameScope.SetNameScope(panel, nameScope);
 
-        // The background binds to a "HeaderBrush" path on the data context, and the text binds to
-        // the tab's Name, so the header's colour and label follow the bound data rather than being
+        // The background binds to the pane's TitleBackground, and the text binds to
+        // the pane's Title, so the header's colour and label follow the bound data rather than being
         // fixed here.
         var nameRow = new Avalonia.Controls.Border()
         {
-            [!Avalonia.Controls.Border.BackgroundProperty] = new Avalonia.Data.Binding("HeaderBrush"),
+            [!Avalonia.Controls.Border.BackgroundProperty] = new Avalonia.Data.Binding(nameof(ImagePane.TitleBackground)),
             CornerRadius = new Avalonia.CornerRadius(3.0, 3.0, 3.0, 3.0),
             Margin = new Avalonia.Thickness(4.0, 4.0, 4.0, 2.0),
             Padding = new Avalonia.Thickness(4.0, 3.0, 4.0, 3.0),
             Child = new Avalonia.Controls.TextBlock()
             {
-                [!Avalonia.Controls.TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(TabImage.Name)),
+                [!Avalonia.Controls.TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(ImagePane.Title)),
                 FontWeight = Avalonia.Media.FontWeight.SemiBold,
                 HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center,
             },

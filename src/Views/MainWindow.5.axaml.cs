@@ -12,7 +12,7 @@ namespace BuildingSketcher2.Views
     using Avalonia.Data;
     using Avalonia.Layout;
     using Avalonia.Media;
-    using BuildingSketcher2.ViewModels;
+    using BuildingSketcher2.Core;
 
     public partial class MainWindow : Window
     {
@@ -43,7 +43,7 @@ namespace BuildingSketcher2.Views
                 var nameText = new TextBlock();
                 grid.Children.Add(nameText);
                 Grid.SetColumn(nameText, 0);
-                nameText.Bind(TextBlock.TextProperty, new Binding(nameof(MeasurementListItem.Name)));
+                nameText.Bind(TextBlock.TextProperty, new Binding(nameof(Measurement.Label)));
                 nameText.FontSize = 11;
                 nameText.VerticalAlignment = VerticalAlignment.Center;
                 // Long names end in an ellipsis instead of wrapping, which keeps the row one line
@@ -53,7 +53,7 @@ namespace BuildingSketcher2.Views
                 var widthText = new TextBlock();
                 grid.Children.Add(widthText);
                 Grid.SetColumn(widthText, 1);
-                widthText.Bind(TextBlock.TextProperty, new Binding(nameof(MeasurementListItem.WidthDisplay)));
+                widthText.Bind(TextBlock.TextProperty, new Binding(nameof(Measurement.ValueText)));
                 widthText.FontSize = 11;
                 widthText.VerticalAlignment = VerticalAlignment.Center;
                 // Right alignment lines up the width values across rows.
@@ -62,7 +62,7 @@ namespace BuildingSketcher2.Views
                 var depthText = new TextBlock();
                 grid.Children.Add(depthText);
                 Grid.SetColumn(depthText, 2);
-                depthText.Bind(TextBlock.TextProperty, new Binding(nameof(MeasurementListItem.DepthDisplay)));
+                depthText.Bind(TextBlock.TextProperty, new Binding(nameof(Measurement.ModelScaleText)));
                 depthText.FontSize = 11;
                 depthText.VerticalAlignment = VerticalAlignment.Center;
                 depthText.HorizontalAlignment = HorizontalAlignment.Right;
@@ -85,7 +85,7 @@ namespace BuildingSketcher2.Views
                 ToolTip.SetTip(renameButton, BuildingSketcher2.Resources.Strings.Panel_RenameTooltip);
                 // The command comes from the row's own item, so a click acts on that measurement,
                 // and the button is disabled while the command reports it cannot execute.
-                renameButton.Bind(Button.CommandProperty, new Binding(nameof(MeasurementListItem.RenameCommand)));
+                renameButton.Bind(Button.CommandProperty, new Binding(nameof(Measurement.RenameCommand)));
 
                 var deleteButton = new Button();
                 grid.Children.Add(deleteButton);
@@ -98,7 +98,7 @@ namespace BuildingSketcher2.Views
                 deleteButton.HorizontalContentAlignment = HorizontalAlignment.Center;
                 ToolTip.SetTip(deleteButton, BuildingSketcher2.Resources.Strings.Panel_DeleteMeasurementTooltip);
                 // Works like the rename button, but binds the item's delete command.
-                deleteButton.Bind(Button.CommandProperty, new Binding(nameof(MeasurementListItem.DeleteCommand)));
+                deleteButton.Bind(Button.CommandProperty, new Binding(nameof(Measurement.DeleteCommand)));
 
                 // The return type is object, but callers receive the Grid as the row's root
                 // control.

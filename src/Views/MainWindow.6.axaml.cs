@@ -31,7 +31,7 @@ public partial class MainWindow : Window
       // side margins and the 1-pixel top and bottom margins.
       var outline = new Border();
       root.Children.Add(outline);
-      outline.Bind(Border.BackgroundProperty, new Binding("OutlineColorBrush"));
+      outline.Bind(Border.BackgroundProperty, new Binding("RowBackground"));
       outline.HorizontalAlignment = HorizontalAlignment.Stretch;
 
       var grid = new Grid();

@@ -8,12 +8,14 @@
  */
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Data.Core;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
+using BuildingSketcher2.Core;
 using BuildingSketcher2.Resources;
 
 namespace BuildingSketcher2.Views;
@@ -44,7 +46,7 @@ public partial class MainWindow : Window
             Grid.SetColumn(label, 0);
             // The caption text comes from a binding, and CharacterEllipsis cuts long text with an
             // ellipsis so it stays within the 65 px column.
-            label.Bind(TextBlock.TextProperty, CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.zr()));
+            label.Bind(TextBlock.TextProperty, new Binding(nameof(Polyline.TypeText)));
             label.FontSize = 11;
             label.VerticalAlignment = VerticalAlignment.Center;
             // The colour is ARGB, so alpha FF makes this an opaque gray.
@@ -54,7 +56,7 @@ public partial class MainWindow : Window
             var selectButton = new Button();
             grid.Children.Add(selectButton);
             Grid.SetColumn(selectButton, 1);
-            selectButton.Bind(ContentControl.ContentProperty, CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.zu()));
+            selectButton.Bind(ContentControl.ContentProperty, new Binding(nameof(Polyline.Name)));
             // An alpha byte of 00 makes the background fully transparent, and with a zero border
             // and left alignment the button shows as plain text.
             selectButton.Background = new ImmutableSolidColorBrush(0x00FFFFFFu);
@@ -63,7 +65,7 @@ public partial class MainWindow : Window
             selectButton.FontSize = 11;
             ToolTip.SetTip(selectButton, Strings.Panel_SelectElementTooltip);
             // Content and command use separate bindings, so each one refreshes on its own.
-            selectButton.Bind(Button.CommandProperty, CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.zx()));
+            selectButton.Bind(Button.CommandProperty, new Binding(nameof(Polyline.SelectCommand)));
 
             var renameButton = new Button();
             grid.Children.Add(renameButton);
@@ -77,7 +79,7 @@ public partial class MainWindow : Window
             ToolTip.SetTip(renameButton, Strings.Panel_RenameTooltip);
             // The rename action comes from a bound command rather than a handler, so the row holds
             // no logic of its own.
-            renameButton.Bind(Button.CommandProperty, CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.aaa()));
+            renameButton.Bind(Button.CommandProperty, new Binding(nameof(Polyline.RenameCommand)));
 
             var deleteButton = new Button();
             grid.Children.Add(deleteButton);
@@ -89,7 +91,7 @@ public partial class MainWindow : Window
             deleteButton.Padding = new Thickness(2, 1, 2, 1);
             deleteButton.HorizontalContentAlignment = HorizontalAlignment.Center;
             ToolTip.SetTip(deleteButton, Strings.Panel_DeleteElementTooltip);
-            deleteButton.Bind(Button.CommandProperty, CreateBinding(CompiledAvaloniaXaml.XamlIlHelpers.aad()));
+            deleteButton.Bind(Button.CommandProperty, new Binding(nameof(Polyline.DeleteCommand)));
 
             return grid;
         }

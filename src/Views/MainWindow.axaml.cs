@@ -8,7 +8,9 @@
  * the window can show a welcome dialog, then start an update check in the background.
  */
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using BuildingSketcher2.Resources;
 using BuildingSketcher2.ViewModels;
 using BuildingSketcher2.Core;
@@ -49,6 +51,18 @@ namespace BuildingSketcher2.Views
             };
 
             Opened += OnOpened;
+
+            // The panes show in one row, each through its own viewport and zoom toolbar, and the
+            // three lists of the properties panel show their items through the row views.
+            PanesItemsControl.ItemsPanel = SingleRowItemsPanel;
+            PanesItemsControl.ItemTemplate = new FuncDataTemplate<ImagePane>((_, _) => CreateTabImageContent());
+            MeasurementItemsControl.ItemTemplate = new FuncDataTemplate<Measurement>((_, sp) => (Control)XamlClosure_1.Build_3(null!));
+            LayerItemsControl.ItemTemplate = new FuncDataTemplate<Layer>((_, _) => (Control)XamlClosure_1.Build_4(null!));
+            ElementItemsControl.ItemTemplate = new FuncDataTemplate<Polyline>((_, _) => (Control)XamlClosure_1.Build_5(null!));
+
+            // The view model is created after InitializeComponent, once the handlers above are in
+            // place, so setting it wires the dialogs and callbacks.
+            DataContext = new MainWindowViewModel();
         }
 
         /// <summary>
