@@ -33,6 +33,10 @@ public class AppSettings
     [JsonPropertyName("language")]
     public string? Language { get; set; }
 
+    /// <summary>Where the update check asks for the newest release; absent, the built-in address.</summary>
+    [JsonPropertyName("updateUrl")]
+    public string? UpdateUrl { get; set; }
+
     public void Save()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath)!);

@@ -35,7 +35,7 @@ public static class UpdateChecker
         // result as being up to date.
         try
         {
-            string json = await Http.GetStringAsync(LatestVersionUrl);
+            string json = await Http.GetStringAsync(AppSettings.Current.UpdateUrl ?? LatestVersionUrl);
             LatestVersionResponse? info = JsonSerializer.Deserialize<LatestVersionResponse>(json);
             return Evaluate("2.1",
                             "86",
