@@ -1340,7 +1340,7 @@ public partial class MainWindowViewModel : ViewModelBase
         UpdateOverlays();
     }
 
-    private void UpdateTitle()
+    public void UpdateTitle()
     {
         // Example: a modified project saved as facade.json gives "*BuildingSketcher2 — facade";
         // with no project file the image file name with its extension is used.
@@ -1658,7 +1658,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
     // ==== Model scale and measurement colors ====
 
-    private void UpdateModelScaleTexts()
+    public void UpdateModelScaleTexts()
     {
         // A model scale of zero or less is treated as 1:1.
         int scale = Project.ModelScale > 0 ? Project.ModelScale : 1;

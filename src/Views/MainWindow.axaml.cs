@@ -378,6 +378,7 @@ namespace BuildingSketcher2.Views
             // picked one, and is persisted right away.
             if (savedPath != null)
             {
+                vm.UpdateTitle();
                 var settings = AppSettings.Current;
                 settings.SaveCount++;
                 settings.Save();
@@ -423,6 +424,8 @@ namespace BuildingSketcher2.Views
             // The chosen scale is written to the project before any file is written, so it stays
             // changed even if the export later fails.
             vm.Project.ModelScale = options.ModelScale;
+            vm.UpdateModelScaleTexts();
+            UpdatePropertiesPanel();
 
             // Folder creation sits outside the try block, so a failure here leaves ExportAsync as
             // an exception instead of becoming a status message.
