@@ -27,6 +27,17 @@ public class WindowJobsTests
         return window;
     }
 
+    /// <summary>Calibrated at 50 px/m with a 1 m measurement "Door".</summary>
+    private static MainWindowViewModel Measured()
+    {
+        var vm = WorkflowTests.Calibrated();
+        vm.ShowMeasurementLabelDialogAsync = _ => Task.FromResult<string?>("Door");
+        vm.StartMeasureCommand.Execute(null);
+        vm.CalibratedPane.ClickCommand.Execute(new(0, 0));
+        vm.CalibratedPane.ClickCommand.Execute(new(30, 40));
+        return vm;
+    }
+
     private static void Click(Window dialog, string button)
     {
         dialog.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -51,6 +62,29 @@ public class WindowJobsTests
     }
 
     [AvaloniaFact]
+    public void OpeningASavedProjectRestoresPanesScaleRowsAndElements()
+    {
+        var vm = Measured();
+        vm.ShowLayerNameDialogAsync = _ => Task.FromResult<string?>("Windows");
+        vm.AddLayerCommand.Execute(null);
+        vm.StartDrawRectangleCommand.Execute(null);
+        vm.CalibratedPane.ClickCommand.Execute(new(10, 10));
+        vm.CalibratedPane.ClickCommand.Execute(new(30, 40));
+        var path = Path.Combine(Directory.CreateTempSubdirectory("bs2-open-").FullName, "house.json");
+        ProjectSerializer.Save(vm.Project, path);
+
+        var opened = new MainWindowViewModel();
+        opened.LoadProject(path);
+
+        Assert.Equal((100, 50), (opened.CalibratedPane.Bitmap!.Width, opened.CalibratedPane.Bitmap.Height));
+        Assert.Contains(opened.CalibratedPane, opened.VisiblePanes);
+        Assert.Equal((50.0, 50.0), (opened.Project.PixelsPerMeterH, opened.Project.PixelsPerMeterV));
+        Assert.Equal(("Door", $"{1.0:F3} m"), (opened.MeasurementsView[0].Label, opened.MeasurementsView[0].ValueText));
+        Assert.Equal("Windows", Assert.Single(opened.LayersView).Name);
+        Assert.Equal(Strings.ElementType_Rectangle, Assert.Single(opened.ElementsView).TypeText);
+    }
+
+    [AvaloniaFact]
     public void ExportThroughItsDialogWritesAllFormatsAndShowsTheChosenScale()
     {
         var window = Open();
@@ -58,11 +92,7 @@ public class WindowJobsTests
         unrectified.ExportCommand.Execute(null);
         Assert.Equal(Strings.Status_NothingToExport, unrectified.StatusMessage);
 
-        var vm = WorkflowTests.Calibrated();
-        vm.ShowMeasurementLabelDialogAsync = _ => Task.FromResult<string?>("Door");
-        vm.StartMeasureCommand.Execute(null);
-        vm.CalibratedPane.ClickCommand.Execute(new(0, 0));
-        vm.CalibratedPane.ClickCommand.Execute(new(30, 40));
+        var vm = Measured();
         window.DataContext = vm;
         vm.ExportCommand.Execute(null);
         var dialog = Assert.IsType<ExportDialog>(Assert.Single(window.OwnedWindows));
@@ -95,5 +125,45 @@ public class WindowJobsTests
         Click(dialog, "OkButton");
         Assert.True(AppSettings.Current.FormSizeTwoPoint);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public void WelcomeShowsOnlyOnTheFirstStart()
+    {
+        AppSettings.Current.HasShownWelcome = false;
+        AppSettings.Current.CheckForUpdates = false;
+        var first = new MainWindow();
+        first.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.IsType<WelcomeDialog>(Assert.Single(first.OwnedWindows));
+
+        var second = new MainWindow();
+        second.Show();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Empty(second.OwnedWindows);
+        first.Close();
+        second.Close();
+    }
+
+    [AvaloniaFact]
+    public void AboutsLicenceButtonShowsTheLicenceInTheLanguageInUse()
+    {
+        var about = new AboutDialog();
+        about.Show();
+        Click(about, "LicenseButton");
+        var licence = Assert.IsType<LicenseDialog>(Assert.Single(about.OwnedWindows));
+        Assert.StartsWith("BuildingSketcher2 - Licence", licence.FindControl<TextBlock>("LicenseText")!.Text);
+
+        var before = System.Globalization.CultureInfo.CurrentUICulture;
+        try
+        {
+            App.ApplyLanguage("de");
+            Assert.StartsWith("BuildingSketcher2 - Lizenz", new LicenseDialog().FindControl<TextBlock>("LicenseText")!.Text);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentUICulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = before;
+        }
+        about.Close();
     }
 }
