@@ -41,18 +41,24 @@ public class UpdateAndLanguageTests
         Assert.Equal(new UpdateInfo("2.3", 5), await UpdateChecker.CheckForUpdateAsync());
     }
 
-    [AvaloniaFact]
-    public void StoredGermanLanguageGivesGermanStrings()
+    /// <summary>Runs the check with the stored language "de" applied, then restores the UI culture.</summary>
+    internal static void InGerman(Action check)
     {
         var before = CultureInfo.CurrentUICulture;
         try
         {
             App.ApplyLanguage("de");
-            Assert.Equal("_Datei", Strings.Menu_File);
+            check();
         }
         finally
         {
             CultureInfo.CurrentUICulture = CultureInfo.DefaultThreadCurrentUICulture = before;
         }
+    }
+
+    [AvaloniaFact]
+    public void StoredGermanLanguageGivesGermanStrings()
+    {
+        InGerman(() => Assert.Equal("_Datei", Strings.Menu_File));
     }
 }

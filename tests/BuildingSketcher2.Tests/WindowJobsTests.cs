@@ -27,17 +27,6 @@ public class WindowJobsTests
         return window;
     }
 
-    /// <summary>Calibrated at 50 px/m with a 1 m measurement "Door".</summary>
-    private static MainWindowViewModel Measured()
-    {
-        var vm = WorkflowTests.Calibrated();
-        vm.ShowMeasurementLabelDialogAsync = _ => Task.FromResult<string?>("Door");
-        vm.StartMeasureCommand.Execute(null);
-        vm.CalibratedPane.ClickCommand.Execute(new(0, 0));
-        vm.CalibratedPane.ClickCommand.Execute(new(30, 40));
-        return vm;
-    }
-
     private static void Click(Window dialog, string button)
     {
         dialog.FindControl<Button>(button)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -64,7 +53,7 @@ public class WindowJobsTests
     [AvaloniaFact]
     public void OpeningASavedProjectRestoresPanesScaleRowsAndElements()
     {
-        var vm = Measured();
+        var vm = WorkflowTests.Measured();
         vm.ShowLayerNameDialogAsync = _ => Task.FromResult<string?>("Windows");
         vm.AddLayerCommand.Execute(null);
         vm.StartDrawRectangleCommand.Execute(null);
@@ -92,7 +81,7 @@ public class WindowJobsTests
         unrectified.ExportCommand.Execute(null);
         Assert.Equal(Strings.Status_NothingToExport, unrectified.StatusMessage);
 
-        var vm = Measured();
+        var vm = WorkflowTests.Measured();
         window.DataContext = vm;
         vm.ExportCommand.Execute(null);
         var dialog = Assert.IsType<ExportDialog>(Assert.Single(window.OwnedWindows));
@@ -154,16 +143,8 @@ public class WindowJobsTests
         var licence = Assert.IsType<LicenseDialog>(Assert.Single(about.OwnedWindows));
         Assert.StartsWith("BuildingSketcher2 - Licence", licence.FindControl<TextBlock>("LicenseText")!.Text);
 
-        var before = System.Globalization.CultureInfo.CurrentUICulture;
-        try
-        {
-            App.ApplyLanguage("de");
-            Assert.StartsWith("BuildingSketcher2 - Lizenz", new LicenseDialog().FindControl<TextBlock>("LicenseText")!.Text);
-        }
-        finally
-        {
-            System.Globalization.CultureInfo.CurrentUICulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = before;
-        }
+        UpdateAndLanguageTests.InGerman(() =>
+            Assert.StartsWith("BuildingSketcher2 - Lizenz", new LicenseDialog().FindControl<TextBlock>("LicenseText")!.Text));
         about.Close();
     }
 }

@@ -47,6 +47,16 @@ public class WorkflowTests
         return vm;
     }
 
+    /// <summary>Calibrated, with a 1 m measurement "Door" from (0,0) to (30,40).</summary>
+    internal static MainWindowViewModel Measured()
+    {
+        var vm = Calibrated();
+        vm.ShowMeasurementLabelDialogAsync = _ => Task.FromResult<string?>("Door");
+        vm.StartMeasureCommand.Execute(null);
+        Click(vm.CalibratedPane, new(0, 0), new(30, 40));
+        return vm;
+    }
+
     [AvaloniaFact]
     public void FourCornerClicksRectifyTheSourceImage()
     {
@@ -80,10 +90,7 @@ public class WorkflowTests
     [AvaloniaFact]
     public void MeasuringAddsARowThatFollowsTheCalibrationAndDeletes()
     {
-        var vm = Calibrated();
-        vm.ShowMeasurementLabelDialogAsync = _ => Task.FromResult<string?>("Door");
-        vm.StartMeasureCommand.Execute(null);
-        Click(vm.CalibratedPane, new(0, 0), new(30, 40));
+        var vm = Measured();
 
         var row = Assert.Single(vm.MeasurementsView);
         Assert.Equal(("Door", $"{1.0:F3} m"), (row.Label, row.ValueText));
