@@ -1,6 +1,6 @@
 /*
  * Records a distance between two points, with a label, pixel and metre values and a visibility
- * flag; only Label and ModelScaleText raise change notification.
+ * flag; Label, DistanceM (with ValueText) and ModelScaleText raise change notification.
  */
 using Avalonia;
 using System.Windows.Input;
@@ -15,7 +15,7 @@ public partial class Measurement : ObservableObject
     public SKPoint Point1 { get; set; }
     public SKPoint Point2 { get; set; }
     public double DistancePx { get; set; }
-    public double DistanceM { get; set; }
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(ValueText))] private double _distanceM;
     public bool IsVisible { get; set; } = true;
 
     /// <summary>

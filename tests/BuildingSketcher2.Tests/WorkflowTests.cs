@@ -94,6 +94,13 @@ public class WorkflowTests
 
         var row = Assert.Single(vm.MeasurementsView);
         Assert.Equal(("Door", $"{1.0:F3} m"), (row.Label, row.ValueText));
+        var changed = new List<string?>();
+        row.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        vm.ShowReferenceDialogAsync = _ => Task.FromResult<double?>(4.0);
+        vm.StartReferenceCommand.Execute(null);
+        Click(vm.CroppedPane, new(0, 10), new(100, 10));
+        Assert.Equal($"{2.0:F3} m", row.ValueText);
+        Assert.Contains(nameof(Measurement.ValueText), changed);
         row.DeleteCommand!.Execute(row);
         Assert.Empty(vm.Project.Measurements);
         Assert.Empty(vm.MeasurementsView);
