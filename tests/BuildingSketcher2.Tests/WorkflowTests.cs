@@ -38,13 +38,19 @@ public class WorkflowTests
         var vm = Rectified();
         vm.StartCropCommand.Execute(null);
         Click(vm.RectifiedPane, new(0, 0), new(100, 50));
+        Reference(vm, nonUniform, 2.0, vLength);
+        return vm;
+    }
+
+    /// <summary>Reference over the 100 px across the cropped pane, then over 40 px up if nonUniform.</summary>
+    private static void Reference(MainWindowViewModel vm, bool nonUniform, params double?[] lengths)
+    {
         vm.ShowScaleModeDialogAsync = () => Task.FromResult<bool?>(nonUniform);
-        var answers = new Queue<double?>([2.0, vLength]);
+        var answers = new Queue<double?>(lengths);
         vm.ShowReferenceDialogAsync = _ => Task.FromResult(answers.Dequeue());
         vm.StartReferenceCommand.Execute(null);
         Click(vm.CroppedPane, new(0, 10), new(100, 10));
         if (nonUniform) Click(vm.CroppedPane, new(10, 0), new(10, 40));
-        return vm;
     }
 
     /// <summary>Calibrated, with a 1 m measurement "Door" from (0,0) to (30,40).</summary>
@@ -94,13 +100,8 @@ public class WorkflowTests
 
         var row = Assert.Single(vm.MeasurementsView);
         Assert.Equal(("Door", $"{1.0:F3} m"), (row.Label, row.ValueText));
-        var changed = new List<string?>();
-        row.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
-        vm.ShowReferenceDialogAsync = _ => Task.FromResult<double?>(4.0);
-        vm.StartReferenceCommand.Execute(null);
-        Click(vm.CroppedPane, new(0, 10), new(100, 10));
+        Assert.PropertyChanged(row, nameof(Measurement.ValueText), () => Reference(vm, false, 4.0));
         Assert.Equal($"{2.0:F3} m", row.ValueText);
-        Assert.Contains(nameof(Measurement.ValueText), changed);
         row.DeleteCommand!.Execute(row);
         Assert.Empty(vm.Project.Measurements);
         Assert.Empty(vm.MeasurementsView);
