@@ -1,8 +1,9 @@
 /*
  * Writes a Project to an indented JSON document and reads it back. The rectified and cropped
  * bitmaps are kept as PNG files beside the JSON. Save works in a fixed order: metadata, source
- * path, calibration, measurements, crop, images, layers, then pane flags. It writes the PNGs
- * before the JSON text, and only after that records the file path and clears the modified flag.
+ * path, calibration, measurements, crop, images, layers, then pane flags. It writes the PNGs, and
+ * removes the sidecar of an image the project no longer has, before the JSON text, and only after
+ * that records the file path and clears the modified flag.
  * Load reads the same keys and fills each missing key with a default; for scale and pane
  * visibility the fallback is a value derived from other loaded data. Image paths are stored
  * relative to the JSON file's folder and resolved back against it by the private helpers.
@@ -124,12 +125,16 @@ public static class ProjectSerializer
 			SaveBitmap(project.RectifiedImage, Path.Combine(dir, fn));
 			root["rectifiedImagePath"] = fn;
 		}
+		// Without the image, a PNG of that name left by an earlier save is removed, since Load
+		// would otherwise fall back to it.
+		else File.Delete(Path.Combine(dir, name + "-rectified.png"));
 		if (project.CroppedImage != null)
 		{
 			string fn = name + "-cropped.png";
 			SaveBitmap(project.CroppedImage, Path.Combine(dir, fn));
 			root["croppedImagePath"] = fn;
 		}
+		else File.Delete(Path.Combine(dir, name + "-cropped.png"));
 
 		// ── レイヤー（ポリライン + 要素プロパティ）──────────────────
 		var lArr = new JsonArray();

@@ -76,16 +76,11 @@ public static class Rectifier
         double[] forwardH = Homography.Compute(orderedCorners, dst);
 
         // Translationsanteil so anpassen, dass alle Ausgabepunkte innerhalb liegen.
-        SKPoint[] corners =
-        [
-            new(0, 0),
-            new(source.Width - 1, 0),
-            new(source.Width - 1, source.Height - 1),
-            new(0, source.Height - 1),
-        ];
+        SKPoint[] corners = orderedCorners;
 
-        // Maps the whole source image's corners forward to find the box they cover in output
-        // space. This box, not outW × outH, sets the result size below.
+        // Maps the quad's corners forward to find the box they cover in output space; they land
+        // on the target corners, so the shift below only takes out rounding error and the result
+        // is outW × outH, whatever lies outside the quad.
         float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
         foreach (SKPoint c in corners)
         {
@@ -109,10 +104,10 @@ public static class Rectifier
             forwardH[6], forwardH[7], forwardH[8],
         ];
 
-        // The size is the ceiling of the span, at least 1. A box from -3.2 to 96.5 gives 100
-        // columns.
-        int outPx = Math.Max((int)Math.Ceiling(maxX - minX), 1);
-        int outPy = Math.Max((int)Math.Ceiling(maxY - minY), 1);
+        // The box spans the last pixel index, outW - 1, so the size is its rounded span plus one,
+        // at least 1.
+        int outPx = Math.Max((int)Math.Round(maxX - minX) + 1, 1);
+        int outPy = Math.Max((int)Math.Round(maxY - minY) + 1, 1);
 
         double[] inverseH = Homography.Invert(shiftedH);
 
@@ -189,11 +184,11 @@ public static class Rectifier
     /// </summary>
     public static SKBitmap Crop(SKBitmap bitmap, SKRectI rect)
     {
-        // Left and top are clamped into the image, then width and height are clamped between 1 and
-        // what remains. On a 100-pixel-wide bitmap, Left 80 with Width 50 yields a 20-pixel-wide
-        // crop.
-        int left = Math.Clamp(rect.Left, 0, bitmap.Width);
-        int top = Math.Clamp(rect.Top, 0, bitmap.Height);
+        // Left and top are clamped onto the image's last pixel, then width and height are clamped
+        // between 1 and what remains. On a 100-pixel-wide bitmap, Left 80 with Width 50 yields a
+        // 20-pixel-wide crop, and Left 100 or more a 1-pixel-wide one.
+        int left = Math.Clamp(rect.Left, 0, bitmap.Width - 1);
+        int top = Math.Clamp(rect.Top, 0, bitmap.Height - 1);
         int w = Math.Clamp(rect.Width, 1, bitmap.Width - left);
         int h = Math.Clamp(rect.Height, 1, bitmap.Height - top);
 

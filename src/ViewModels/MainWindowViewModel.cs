@@ -319,6 +319,7 @@ public partial class MainWindowViewModel : ViewModelBase
             StatusMessage = Strings.Status_OpenImageFirst;
             return;
         }
+        _tempPoints.Clear();
         SetMode(AppMode.Corners);
     }
 
@@ -339,6 +340,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         // Stored before SetMode because the Reference status text depends on it.
         _isNonUniformScale = nonUniform.Value;
+        _tempPoints.Clear();
         SetMode(AppMode.Reference);
     }
 
@@ -347,6 +349,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanStartMeasure))]
     private void StartMeasure()
     {
+        _tempPoints.Clear();
         SetMode(AppMode.Measure);
     }
 
@@ -355,6 +358,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand(CanExecute = nameof(CanStartCrop))]
     private void StartCrop()
     {
+        _tempPoints.Clear();
         SetMode(AppMode.Crop);
     }
 
@@ -820,10 +824,12 @@ public partial class MainWindowViewModel : ViewModelBase
         Project.Corners = corners;
         _tempPoints.Clear();
 
-        // SetMode(Idle) blanks the status text, so the completion message is written after it.
-        RunRectification();
+        // SetMode(Idle) blanks the status text, so the message is written after it: completion, or
+        // the failure that RunRectification reported.
+        bool rectified = RunRectification();
+        string failure = StatusMessage;
         SetMode(AppMode.Idle);
-        StatusMessage = Strings.Status_RectificationComplete;
+        StatusMessage = rectified ? Strings.Status_RectificationComplete : failure;
     }
 
     private async Task CompleteReferenceHAsync()
@@ -878,14 +884,15 @@ public partial class MainWindowViewModel : ViewModelBase
             len = await ShowReferenceDialogAsync(Strings.Reference_VerticalPrompt);
 
         // Cancelling here does not abort: the scale falls back to uniform with the horizontal
-        // value and calibration still finishes.
+        // value and calibration still finishes; the notice is written after FinishCalibration's
+        // status, which would otherwise replace it.
         if (len == null || len <= 0)
         {
             _tempPoints.Clear();
             Project.PixelsPerMeterV = Project.PixelsPerMeterH;
             Project.IsNonUniformScale = false;
-            StatusMessage = Strings.Status_VerticalRefCancelled;
             FinishCalibration();
+            StatusMessage = Strings.Status_VerticalRefCancelled;
             return;
         }
 
@@ -1041,11 +1048,12 @@ public partial class MainWindowViewModel : ViewModelBase
         OnPropertyChanged(nameof(Project));
     }
 
-    private void RunRectification()
+    private bool RunRectification()
     {
-        // Needs a source image and exactly four corners; otherwise nothing changes.
-        if (Project.SourceImage is null) return;
-        if (Project.Corners.Length != 4) return;
+        // Needs a source image and exactly four corners; otherwise nothing changes. Returns whether
+        // a new rectified image was made.
+        if (Project.SourceImage is null) return false;
+        if (Project.Corners.Length != 4) return false;
 
         try
         {
@@ -1067,10 +1075,12 @@ public partial class MainWindowViewModel : ViewModelBase
             NotifyEditCommandsCanExecuteChanged();
             UpdateOverlays();
             OnPropertyChanged(nameof(Project));
+            return true;
         }
         catch (Exception ex)
         {
             StatusMessage = string.Format(Strings.Status_RectificationFailed, ex.Message);
+            return false;
         }
     }
 

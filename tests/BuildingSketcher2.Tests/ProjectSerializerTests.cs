@@ -41,6 +41,11 @@ public class ProjectSerializerTests
         Assert.Equal(line.Points, p.Points);
         var m = Assert.Single(loaded.Measurements);
         Assert.Equal(("M1", new SKPoint(3, 4), 5.0, 0.05), (m.Label, m.Point2, m.DistancePx, m.DistanceM));
+
+        // Saved again without the image, the file loads without it.
+        loaded.RectifiedImage = null;
+        ProjectSerializer.Save(loaded, path);
+        Assert.Null(ProjectSerializer.Load(path).RectifiedImage);
         Directory.Delete(dir, true);
     }
 }

@@ -67,9 +67,8 @@ public class WorkflowTests
     public void FourCornerClicksRectifyTheSourceImage()
     {
         var vm = Rectified();
-        // The whole photo is kept: the corner square maps 100 px to 99 and 50 px to 49, so the
-        // 199×149 span of pixel centres becomes 197.01×146.02, rounded up.
-        Assert.Equal((198, 147), (vm.RectifiedPane.Bitmap!.Width, vm.RectifiedPane.Bitmap.Height));
+        // Only the clicked quad is kept, 100 × 50, not the whole warped photo.
+        Assert.Equal((100, 50), (vm.RectifiedPane.Bitmap!.Width, vm.RectifiedPane.Bitmap.Height));
         Assert.Contains(vm.RectifiedPane, vm.VisiblePanes);
     }
 
@@ -80,6 +79,14 @@ public class WorkflowTests
         Assert.Equal((100, 50), (vm.CroppedPane.Bitmap!.Width, vm.CroppedPane.Bitmap.Height));
         Assert.Equal((50.0, 50.0, false), (vm.Project.PixelsPerMeterH, vm.Project.PixelsPerMeterV, vm.Project.IsNonUniformScale));
         Assert.NotNull(vm.CalibratedPane.Bitmap);
+
+        // Unfinished corner clicks are dropped when crop starts, and a crop past the right edge
+        // keeps the last column.
+        vm.StartSetCornersCommand.Execute(null);
+        Click(vm.SourcePane, new(10, 10), new(110, 10));
+        vm.StartCropCommand.Execute(null);
+        Click(vm.RectifiedPane, new(120, 10), new(130, 40));
+        Assert.Equal((1, 30), (vm.CroppedPane.Bitmap!.Width, vm.CroppedPane.Bitmap.Height));
     }
 
     [AvaloniaFact]
