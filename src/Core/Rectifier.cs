@@ -104,10 +104,9 @@ public static class Rectifier
             forwardH[6], forwardH[7], forwardH[8],
         ];
 
-        // The box spans the last pixel index, outW - 1, so the size is its rounded span plus one,
-        // at least 1.
-        int outPx = Math.Max((int)Math.Round(maxX - minX) + 1, 1);
-        int outPy = Math.Max((int)Math.Round(maxY - minY) + 1, 1);
+        // The box is the target grid itself, so the result takes ComputeOutputSize's size.
+        int outPx = outW;
+        int outPy = outH;
 
         double[] inverseH = Homography.Invert(shiftedH);
 
