@@ -55,10 +55,10 @@ namespace BuildingSketcher2.Views
             // The panes show in one row, each through its own viewport and zoom toolbar, and the
             // three lists of the properties panel show their items through the row views.
             PanesItemsControl.ItemsPanel = SingleRowItemsPanel;
-            PanesItemsControl.ItemTemplate = new FuncDataTemplate<ImagePane>((_, _) => CreateTabImageContent());
-            MeasurementItemsControl.ItemTemplate = new FuncDataTemplate<Measurement>((_, sp) => (Control)XamlClosure_1.Build_3(null!));
-            LayerItemsControl.ItemTemplate = new FuncDataTemplate<Layer>((_, _) => (Control)XamlClosure_1.Build_4(null!));
-            ElementItemsControl.ItemTemplate = new FuncDataTemplate<Polyline>((_, _) => (Control)XamlClosure_1.Build_5(null!));
+            PanesItemsControl.ItemTemplate = new FuncDataTemplate<ImagePane>((_, _) => CreatePaneContent());
+            MeasurementItemsControl.ItemTemplate = new FuncDataTemplate<Measurement>((_, _) => RowViews.BuildMeasurementRow());
+            LayerItemsControl.ItemTemplate = new FuncDataTemplate<Layer>((_, _) => RowViews.BuildLayerRow());
+            ElementItemsControl.ItemTemplate = new FuncDataTemplate<Polyline>((_, _) => RowViews.BuildElementRow());
 
             // The view model is created after InitializeComponent, once the handlers above are in
             // place, so setting it wires the dialogs and callbacks.
@@ -155,10 +155,9 @@ namespace BuildingSketcher2.Views
                 // The header shows only the file name, so the full path goes in the tooltip to
                 // tell apart same-named projects in different folders.
                 ToolTip.SetTip(item, path);
-                var capPath = path;
                 // Unlike OpenProjectAsync, loading from this menu does not call
                 // RecentProjectsManager.Add or rebuild the menu.
-                item.Click += (_, _) => ViewModel.LoadProject(capPath);
+                item.Click += (_, _) => ViewModel.LoadProject(path);
                 RecentProjectsMenu.Items.Add(item);
             }
         }
@@ -415,7 +414,7 @@ namespace BuildingSketcher2.Views
                     ? Path.GetFileNameWithoutExtension(vm.Project.SourceImagePath)
                     : "export";
 
-            var dlg = new Dialogs.ExportDialog(defaultFolder, baseName, vm.Project.ModelScale);
+            var dlg = new ExportDialog(defaultFolder, baseName, vm.Project.ModelScale);
             await dlg.ShowDialog(this);
 
             var options = dlg.Result;
@@ -454,7 +453,7 @@ namespace BuildingSketcher2.Views
                 {
                     var dxfPath = basePath + ".dxf";
                     DxfExporter.Export(vm.Project, dxfPath);
-                    validateMsg = " | " + Export.DxfExporter.Validate(dxfPath);
+                    validateMsg = " | " + DxfExporter.Validate(dxfPath);
                 }
 
                 vm.StatusMessage = string.Format(Strings.Status_ExportComplete, options.OutputFolder, validateMsg);

@@ -1,7 +1,7 @@
 /*
- * Builds, in code, the content shown for one image tab: a header, a zoom toolbar and an image
+ * Builds, in code, the content shown for one image pane: a header, a zoom toolbar and an image
  * viewport stacked in a dock panel. Data bindings without an explicit source resolve against the
- * data context inherited from the tab, and their paths are taken from ImagePane member names. The
+ * data context inherited from the pane, and their paths are taken from ImagePane member names. The
  * viewport exposes its own zoom commands and lock state, so the toolbar buttons bind to the
  * viewport object itself rather than to the data context. The viewport is created first so the
  * toolbar can reference it, but it is added to the panel last so it fills the space left between
@@ -19,17 +19,15 @@ using BuildingSketcher2.ViewModels;
 using SkiaSharp;
 using System.IO;
 
-#pragma warning disable CS0534, CA1001, VSTHRD100
-
 namespace BuildingSketcher2.Views;
 
 public partial class MainWindow : Avalonia.Controls.Window
 {
     /// <summary>
-    /// Returns a fresh panel on each call, so every tab gets its own viewport and toolbar, with the
-    /// toolbar wired to that tab's viewport alone.
+    /// Returns a fresh panel on each call, so every pane gets its own viewport and toolbar, with the
+    /// toolbar wired to that pane's viewport alone.
     /// </summary>
-    Avalonia.Controls.DockPanel CreateTabImageContent()
+    Avalonia.Controls.DockPanel CreatePaneContent()
     {
         // The panel's children take space in the order they are added: the docked header and
         // toolbar come first and the undocked viewport last.
@@ -78,7 +76,7 @@ public partial class MainWindow : Avalonia.Controls.Window
         panel.Children.Add(nameRow);
 
         // Each button's Command binding sets Source to the viewport, which bypasses the inherited
-        // data context. The zoom actions therefore run on this tab's viewport, and their enabled
+        // data context. The zoom actions therefore run on this pane's viewport, and their enabled
         // state follows it.
         var toolbar = new Avalonia.Controls.StackPanel()
         {

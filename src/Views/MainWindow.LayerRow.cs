@@ -5,7 +5,6 @@
  * visibility flag and the commands. The buttons only forward clicks to those commands, and the row
  * keeps no state of its own.
  */
-using System;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -17,12 +16,12 @@ namespace BuildingSketcher2.Views;
 
 public partial class MainWindow : Window
 {
-  private partial class XamlClosure_1
+  private partial class RowViews
   {
     /// <summary>
     /// Creates a new tree on every call, so rows never share control instances.
     /// </summary>
-    public static object Build_4(IServiceProvider serviceProvider)
+    public static Control BuildLayerRow()
     {
       var root = new Panel();
 

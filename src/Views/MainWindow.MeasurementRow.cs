@@ -1,12 +1,11 @@
 /*
  * Builds one row of the measurement list as a five-column Grid: the name in a stretching column,
- * width and depth right-aligned in fixed columns, then rename and delete buttons in narrow fixed
+ * real and model-scale values right-aligned in fixed columns, then rename and delete buttons in narrow fixed
  * columns. Every text and command comes from a binding with a bare property path, so the row holds
  * no data itself and shows whatever item becomes its data context.
  */
 namespace BuildingSketcher2.Views
 {
-    using System;
     using Avalonia;
     using Avalonia.Controls;
     using Avalonia.Data;
@@ -16,13 +15,13 @@ namespace BuildingSketcher2.Views
 
     public partial class MainWindow : Window
     {
-        private partial class XamlClosure_1
+        private partial class RowViews
         {
             /// <summary>
             /// Returns a new, unattached Grid on each call; its bindings resolve only once the grid
             /// takes a data context from its host, so one is built per item.
             /// </summary>
-            public static object Build_3(IServiceProvider handler)
+            public static Control BuildMeasurementRow()
             {
                 // Only the first column is star-sized and gets what is left after the fixed 158
                 // pixels: for a 300-pixel row, minus the 6-pixel side margins, the name gets 288 −
@@ -50,25 +49,25 @@ namespace BuildingSketcher2.Views
                 // high.
                 nameText.TextTrimming = TextTrimming.CharacterEllipsis;
 
-                var widthText = new TextBlock();
-                grid.Children.Add(widthText);
-                Grid.SetColumn(widthText, 1);
-                widthText.Bind(TextBlock.TextProperty, new Binding(nameof(Measurement.ValueText)));
-                widthText.FontSize = 11;
-                widthText.VerticalAlignment = VerticalAlignment.Center;
-                // Right alignment lines up the width values across rows.
-                widthText.HorizontalAlignment = HorizontalAlignment.Right;
+                var valueText = new TextBlock();
+                grid.Children.Add(valueText);
+                Grid.SetColumn(valueText, 1);
+                valueText.Bind(TextBlock.TextProperty, new Binding(nameof(Measurement.ValueText)));
+                valueText.FontSize = 11;
+                valueText.VerticalAlignment = VerticalAlignment.Center;
+                // Right alignment lines up the real values across rows.
+                valueText.HorizontalAlignment = HorizontalAlignment.Right;
 
-                var depthText = new TextBlock();
-                grid.Children.Add(depthText);
-                Grid.SetColumn(depthText, 2);
-                depthText.Bind(TextBlock.TextProperty, new Binding(nameof(Measurement.ModelScaleText)));
-                depthText.FontSize = 11;
-                depthText.VerticalAlignment = VerticalAlignment.Center;
-                depthText.HorizontalAlignment = HorizontalAlignment.Right;
-                // The 4-pixel right margin keeps depth values from touching the rename button in
-                // the next column.
-                depthText.Margin = new Thickness(0, 0, 4, 0);
+                var modelScaleText = new TextBlock();
+                grid.Children.Add(modelScaleText);
+                Grid.SetColumn(modelScaleText, 2);
+                modelScaleText.Bind(TextBlock.TextProperty, new Binding(nameof(Measurement.ModelScaleText)));
+                modelScaleText.FontSize = 11;
+                modelScaleText.VerticalAlignment = VerticalAlignment.Center;
+                modelScaleText.HorizontalAlignment = HorizontalAlignment.Right;
+                // The 4-pixel right margin keeps model-scale values from touching the rename
+                // button in the next column.
+                modelScaleText.Margin = new Thickness(0, 0, 4, 0);
 
                 var renameButton = new Button();
                 grid.Children.Add(renameButton);
@@ -100,8 +99,7 @@ namespace BuildingSketcher2.Views
                 // Works like the rename button, but binds the item's delete command.
                 deleteButton.Bind(Button.CommandProperty, new Binding(nameof(Measurement.DeleteCommand)));
 
-                // The return type is object, but callers receive the Grid as the row's root
-                // control.
+                // Callers receive the Grid as the row's root control.
                 return grid;
             }
         }

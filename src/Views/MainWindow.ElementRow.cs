@@ -1,6 +1,6 @@
 /*
  * Builds one row of a list in code: a four-column grid holding a gray caption, a flat select
- * button, and small rename and delete buttons. Build_5 creates the grid, adds each child, places
+ * button, and small rename and delete buttons. BuildElementRow creates the grid, adds each child, places
  * it in its column, styles it and binds its text, content or command. CreateBinding turns each
  * property descriptor into a compiled binding that reads that one property, so the row updates
  * whenever the bound item raises a change. The caption has a fixed width and the two icon buttons
@@ -22,9 +22,9 @@ namespace BuildingSketcher2.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_1
+    private partial class RowViews
     {
-        public static object Build_5(System.IServiceProvider _)
+        public static Control BuildElementRow()
         {
             // The caption column is 65 px and the two icon columns are 24 px each, so the 22 px
             // buttons fit inside them; the star column gives all remaining width to the select
