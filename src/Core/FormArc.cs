@@ -9,7 +9,7 @@ namespace BuildingSketcher2.Core;
 public record FormArc(
     SKPoint Center,
     float Radius,
-    float StartAngle,     // degrees
-    float SweepAngle,     // degrees — signed
+    float StartAngle,     // radians
+    float SweepAngle,     // radians — signed
     int FromIdx,          // index of the starting vertex
     int ToIdx);           // index of the ending   vertex

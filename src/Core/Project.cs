@@ -153,7 +153,7 @@ public class Project
     /// The list itself is public, so calling Add or Remove on it directly does not set IsModified;
     /// use AddMeasurement and RemoveMeasurement to keep that flag correct.
     /// </summary>
-    public List<Core.Measurement> Measurements { get; } = [];
+    public List<Measurement>      Measurements { get; } = [];
     public List<Layer>            Layers        { get; } = [];
     #endregion
 

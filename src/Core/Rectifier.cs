@@ -23,9 +23,9 @@ public static class Rectifier
         // The two points with the smallest Y form the top edge and the rest the bottom, each then
         // sorted left to right. For example, (10,5),(90,8),(95,80),(5,85) gives TL (10,5), TR
         // (90,8), BR (95,80), BL (5,85). With fewer than four points the indexing below throws.
-        SKPoint[] yw = corners.OrderBy(p => p.Y).ToArray();
-        SKPoint[] top2 = yw.Take(2).OrderBy(p => p.X).ToArray();
-        SKPoint[] bot2 = yw.Skip(2).OrderBy(p => p.X).ToArray();
+        SKPoint[] byY = corners.OrderBy(p => p.Y).ToArray();
+        SKPoint[] top2 = byY.Take(2).OrderBy(p => p.X).ToArray();
+        SKPoint[] bot2 = byY.Skip(2).OrderBy(p => p.X).ToArray();
 
         // The bottom pair is reversed so the order runs clockwise around the quad.
         return [top2[0], top2[1], bot2[1], bot2[0]];
@@ -76,13 +76,11 @@ public static class Rectifier
         double[] forwardH = Homography.Compute(orderedCorners, dst);
 
         // Translationsanteil so anpassen, dass alle Ausgabepunkte innerhalb liegen.
-        SKPoint[] corners = orderedCorners;
-
         // Maps the quad's corners forward to find the box they cover in output space; they land
         // on the target corners, so the shift below only takes out rounding error and the result
         // is outW × outH, whatever lies outside the quad.
         float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
-        foreach (SKPoint c in corners)
+        foreach (SKPoint c in orderedCorners)
         {
             SKPoint t = Homography.TransformPoint(forwardH, c);
             if (t.X < minX) minX = t.X;
@@ -104,10 +102,6 @@ public static class Rectifier
             forwardH[6], forwardH[7], forwardH[8],
         ];
 
-        // The box is the target grid itself, so the result takes ComputeOutputSize's size.
-        int outPx = outW;
-        int outPy = outH;
-
         double[] inverseH = Homography.Invert(shiftedH);
 
         SKBitmap working;
@@ -125,14 +119,14 @@ public static class Rectifier
             canvas.DrawBitmap(source, 0, 0);
         }
 
-        SKBitmap result = new(outPx, outPy, SKColorType.Bgra8888, SKAlphaType.Premul);
+        SKBitmap result = new(outW, outH, SKColorType.Bgra8888, SKAlphaType.Premul);
 
         int sw = working.Width;
         int sh = working.Height;
 
-        for (int oy = 0; oy < outPy; oy++)
+        for (int oy = 0; oy < outH; oy++)
         {
-            for (int ox = 0; ox < outPx; ox++)
+            for (int ox = 0; ox < outW; ox++)
             {
                 // Backward warping asks, for each output pixel, where it came from, so every
                 // output pixel gets exactly one value and no holes appear.

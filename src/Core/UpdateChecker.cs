@@ -37,8 +37,8 @@ public static class UpdateChecker
         {
             string json = await Http.GetStringAsync(AppSettings.Current.UpdateUrl ?? LatestVersionUrl);
             LatestVersionResponse? info = JsonSerializer.Deserialize<LatestVersionResponse>(json);
-            return Evaluate("2.1",
-                            "86",
+            return Evaluate(AppVersion.Version,
+                            AppVersion.Build,
                             info?.Version,
                             info?.Build);
         }

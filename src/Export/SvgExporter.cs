@@ -25,7 +25,7 @@ public static class SvgExporter
         var bitmap = project.ActiveRectifiedImage
             ?? throw new InvalidOperationException(Resources.Strings.Error_NoRectifiedImageToExport);
 
-        int W = bitmap!.Width;
+        int W = bitmap.Width;
         int H = bitmap.Height;
 
         // Stroke and font sizes scaled to image
@@ -184,9 +184,9 @@ public static class SvgExporter
                     // radius 50, start 0 and sweep π/2 give start (150,100) and end (100,150).
                     float sx = poly.ArcCenter.X + poly.ArcRadius * MathF.Cos(poly.ArcStartAngle);
                     float sy = poly.ArcCenter.Y + poly.ArcRadius * MathF.Sin(poly.ArcStartAngle);
-                    float eEnd = poly.ArcStartAngle + poly.ArcSweepAngle;
-                    float ex = poly.ArcCenter.X + poly.ArcRadius * MathF.Cos(eEnd);
-                    float ey = poly.ArcCenter.Y + poly.ArcRadius * MathF.Sin(eEnd);
+                    float endAngle = poly.ArcStartAngle + poly.ArcSweepAngle;
+                    float ex = poly.ArcCenter.X + poly.ArcRadius * MathF.Cos(endAngle);
+                    float ey = poly.ArcCenter.Y + poly.ArcRadius * MathF.Sin(endAngle);
                     // largeArc is 1 when the sweep exceeds half a turn. The sweep flag is 1 for
                     // positive angles, which in Y-down space turn clockwise on screen, so the
                     // example above gets flags 0 and 1.

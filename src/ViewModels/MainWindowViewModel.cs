@@ -1676,7 +1676,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // Millimetres are used when no measurement has positive meters or every positive one is
         // under 1 m at model scale. Example at 87: 12 m gives "137.9 mm"; adding 100 m (1.149 m)
         // switches all to meters, so 12 m shows "0.138 m".
-        bool sub = !Project.Measurements.Any(m => m.DistanceM > 0)
+        bool useMillimetres = !Project.Measurements.Any(m => m.DistanceM > 0)
             || Project.Measurements.Where(m => m.DistanceM > 0).All(m => m.DistanceM / scale < 1.0);
 
         foreach (var m in MeasurementsView)
@@ -1687,7 +1687,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 m.ModelScaleText = "—"; continue;
             }
             double model = m.DistanceM / scale;
-            m.ModelScaleText = sub ? $"{model * 1000.0:F1} mm" : $"{model:F3} m";
+            m.ModelScaleText = useMillimetres ? $"{model * 1000.0:F1} mm" : $"{model:F3} m";
         }
     }
 
@@ -2007,17 +2007,17 @@ public partial class MainWindowViewModel : ViewModelBase
         float left = poly.FormParamLeft;
         float right = poly.FormParamRight;
         float bottom = poly.FormParamBottom;
-        float baseYY = poly.FormParamBaseY;
+        float baseY = poly.FormParamBaseY;
         float apexY = poly.FormParamApexY;
 
         float mid = (left + right) / 2f;
 
         // Roman windows ignore the stored apex and always put it half the width above the base.
         if (poly.FormKind == FormType.RomanWindow)
-            apexY = baseYY - (right - left) / 2f;
+            apexY = baseY - (right - left) / 2f;
 
-        var sideRight = new SKPoint(right, baseYY);
-        var sideLeft = new SKPoint(left, baseYY);
+        var sideRight = new SKPoint(right, baseY);
+        var sideLeft = new SKPoint(left, baseY);
         var apex = new SKPoint(mid, apexY);
 
         // Both lists are cleared so the rebuild replaces the shape rather than adding to it.
@@ -2030,8 +2030,8 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             poly.Points.Add(new SKPoint(left, bottom));
             poly.Points.Add(new SKPoint(right, bottom));
-            poly.Points.Add(new SKPoint(right, baseYY));
-            poly.Points.Add(new SKPoint(left, baseYY));
+            poly.Points.Add(new SKPoint(right, baseY));
+            poly.Points.Add(new SKPoint(left, baseY));
             return;
         }
 
@@ -2047,9 +2047,9 @@ public partial class MainWindowViewModel : ViewModelBase
         if (poly.FormKind == FormType.GothicWindow)
         {
             // two arches: right fromIdx=2, to=3; left fromIdx=3, to=4
-            float sagitta = baseYY - apexY;
-            var arcPointRight = new SKPoint(left + (right - left) * 0.87f, baseYY - sagitta * 0.58f);
-            var arcPointLeft = new SKPoint(left + (right - left) * 0.13f, baseYY - sagitta * 0.58f);
+            float sagitta = baseY - apexY;
+            var arcPointRight = new SKPoint(left + (right - left) * 0.87f, baseY - sagitta * 0.58f);
+            var arcPointLeft = new SKPoint(left + (right - left) * 0.13f, baseY - sagitta * 0.58f);
 
             var arcR = GenerateArc(sideRight, arcPointRight, apex);
             var arcL = GenerateArc(apex, arcPointLeft, sideLeft);
@@ -2098,8 +2098,8 @@ public partial class MainWindowViewModel : ViewModelBase
                 // minus 1 if that is higher.
                 case 3:
                     // Roman apex stays half the width above the base — moving it moves the base
-                    float sag3 = (poly.FormParamRight - poly.FormParamLeft) / 2f;
-                    poly.FormParamBaseY = MathF.Min(newPos.Y + sag3, poly.FormParamBottom - 1f);
+                    float sagitta = (poly.FormParamRight - poly.FormParamLeft) / 2f;
+                    poly.FormParamBaseY = MathF.Min(newPos.Y + sagitta, poly.FormParamBottom - 1f);
                     break;
             }
             // The Roman apex is worked out again after every handle move.
