@@ -137,12 +137,12 @@ public static class Homography
         var i = H[8];
         var det = a * (e * i - f * h) - b * (d * i - f * g) + c * (d * h - e * g);
         if (Math.Abs(det) < 1e-12) throw new InvalidOperationException(Resources.Strings.Error_CannotInvertDegenerate);
-        var id = 1.0 / det;
+        var invDet = 1.0 / det;
         return
         [
-            (e * i - f * h) * id, (c * h - b * i) * id, (b * f - c * e) * id,
-            (f * g - d * i) * id, (a * i - c * g) * id, (c * d - a * f) * id,
-            (d * h - e * g) * id, (b * g - a * h) * id, (a * e - b * d) * id
+            (e * i - f * h) * invDet, (c * h - b * i) * invDet, (b * f - c * e) * invDet,
+            (f * g - d * i) * invDet, (a * i - c * g) * invDet, (c * d - a * f) * invDet,
+            (d * h - e * g) * invDet, (b * g - a * h) * invDet, (a * e - b * d) * invDet
         ];
     }
 }

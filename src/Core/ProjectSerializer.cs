@@ -351,7 +351,7 @@ public static class ProjectSerializer
 						};
 
 						// Points use the same [x, y] array shape that Save writes.
-						if (plNode.AsObject()["points"] is JsonArray ptsArr)
+						if (plObj["points"] is JsonArray ptsArr)
 							foreach (var ptNode in ptsArr)
 								pl.Points.Add(new SKPoint(
 									(float)ptNode![0]!.GetValue<double>(),

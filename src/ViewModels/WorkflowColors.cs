@@ -7,7 +7,7 @@ using Avalonia.Media;
 namespace BuildingSketcher2.ViewModels;
 
 /// <summary>
-/// Provides workflow stage colors for the stepper sidebar.
+/// Provides workflow stage colors for the toolbar buttons and pane titles.
 /// </summary>
 public static class WorkflowColors
 {
