@@ -76,17 +76,15 @@ public static class Rectifier
         double[] forwardH = Homography.Compute(orderedCorners, dst);
 
         // Translationsanteil so anpassen, dass alle Ausgabepunkte innerhalb liegen.
-        // Maps the quad's corners forward to find the box they cover in output space; they land
-        // on the target corners, so the shift below only takes out rounding error and the result
-        // is outW × outH, whatever lies outside the quad.
-        float minX = float.MaxValue, minY = float.MaxValue, maxX = float.MinValue, maxY = float.MinValue;
+        // Maps the quad's corners forward to find the least x and y they reach in output space;
+        // they land on the target corners, so the shift below only takes out rounding error and
+        // the result is outW × outH, whatever lies outside the quad.
+        float minX = float.MaxValue, minY = float.MaxValue;
         foreach (SKPoint c in orderedCorners)
         {
             SKPoint t = Homography.TransformPoint(forwardH, c);
             if (t.X < minX) minX = t.X;
             if (t.Y < minY) minY = t.Y;
-            if (t.X > maxX) maxX = t.X;
-            if (t.Y > maxY) maxY = t.Y;
         }
 
         float offX = -minX;
@@ -94,7 +92,7 @@ public static class Rectifier
 
         // Treating the nine values as a row-major 3×3 matrix, adding offX and offY times the
         // bottom row to the first two rows shifts every projected point by (offX, offY), which
-        // moves the box's minimum to the origin.
+        // moves that minimum to the origin.
         double[] shiftedH =
         [
             forwardH[0] + offX * forwardH[6], forwardH[1] + offX * forwardH[7], forwardH[2] + offX * forwardH[8],

@@ -1,7 +1,7 @@
 /*
  * Builds one row of a list in code: a four-column grid holding a gray caption, a flat select
- * button, and small rename and delete buttons. BuildElementRow creates the grid, adds each child, places
- * it in its column, styles it and binds its text, content or command. CreateBinding turns each
+ * button, and small rename and delete buttons. BuildElementRow creates the grid, adds each
+ * child, places it in its column, styles it and binds its text, content or command. CreateBinding turns each
  * property descriptor into a compiled binding that reads that one property, so the row updates
  * whenever the bound item raises a change. The caption has a fixed width and the two icon buttons
  * have fixed widths, so the select button takes whatever width is left.

@@ -1,7 +1,7 @@
 /*
  * Builds one row of the measurement list as a five-column Grid: the name in a stretching column,
- * real and model-scale values right-aligned in fixed columns, then rename and delete buttons in narrow fixed
- * columns. Every text and command comes from a binding with a bare property path, so the row holds
+ * real and model-scale values right-aligned in fixed columns, then rename and delete buttons in
+ * narrow fixed columns. Every text and command comes from a binding with a bare property path, so the row holds
  * no data itself and shows whatever item becomes its data context.
  */
 namespace BuildingSketcher2.Views
